@@ -46,7 +46,7 @@ namespace tormemex.WebSocket
             }
             catch (Exception ex)
             {
-                DalrevoWireMessenger.SendError("[Context Scheduler Error]\n" + ex.Message);
+                WebSocketMessenger.SendErrorToErrorChannel("[Context Scheduler Error]\n" + ex.Message);
             }
         }
 

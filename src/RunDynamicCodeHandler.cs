@@ -31,7 +31,7 @@ namespace tormemex.WebSocket
                     var errors = string.Join("\n", result.Diagnostics
                         .Where(d => d.Severity == Microsoft.CodeAnalysis.DiagnosticSeverity.Error)
                         .Select(d => d.ToString()));
-                    DalrevoWireMessenger.SendError($"Compilation failed:\n{errors}");
+                    WebSocketMessenger.SendErrorToErrorChannel($"Compilation failed:\n{errors}");
                     return;
                 }
 
@@ -40,8 +40,8 @@ namespace tormemex.WebSocket
 
                 if (commandType == null)
                 {
-                    var noCommandError = DalrevoWireProtocol.FormatError("No IExternalCommand found in compiled assembly.");
-                    DalrevoWireMessenger.SendError(noCommandError);
+                    var noCommandError = "No IExternalCommand found in compiled assembly.";
+                    WebSocketMessenger.SendErrorToErrorChannel(noCommandError);
                     return;
                 }
 
@@ -61,23 +61,23 @@ namespace tormemex.WebSocket
 
                     if (!string.IsNullOrWhiteSpace(dynamicMessage))
                     {
-                        DalrevoWireMessenger.SendInfo(dynamicMessage.Trim());
+                        WebSocketMessenger.SendInfoToCode(dynamicMessage.Trim());
                     }
                     else if (resultText == "Failed" || resultText == "Cancelled")
                     {
-                        DalrevoWireMessenger.SendError($"Script returned {resultText}");
+                        WebSocketMessenger.SendErrorToErrorChannel($"Script returned {resultText}");
                     }
                 }
                 catch (System.Reflection.TargetInvocationException ex)
                 {
                     var inner = ex.InnerException;
                     var innerText = inner != null ? inner.ToString() : ex.ToString();
-                    DalrevoWireMessenger.SendError(innerText);
+                    WebSocketMessenger.SendErrorToErrorChannel(innerText);
                 }
             }
             catch (System.Exception ex)
             {
-                DalrevoWireMessenger.SendError(string.Concat("Runtime error: ", ex.ToString()));
+                WebSocketMessenger.SendErrorToErrorChannel(string.Concat("Runtime error: ", ex.ToString()));
             }
         }
     }

@@ -117,7 +117,7 @@ namespace tormemex.WebSocket
         private static string GuessLinkType(string name, string path)
         {
             var haystack = $"{name ?? string.Empty} {path ?? string.Empty}".ToLowerInvariant();
-            if (haystack.Contains("str") || haystack.Contains("struct"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(haystack, "(?<![a-z])str") || haystack.Contains("struct"))
                 return "structure";
             if (haystack.Contains("mep") || haystack.Contains("hvac") || haystack.Contains("elec"))
                 return "mep";

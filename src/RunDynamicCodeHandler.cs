@@ -9,6 +9,8 @@ namespace tormemex.WebSocket
     {
         public static void ExecuteCode(string code, ExternalCommandData commandData)
         {
+            string dllPath = null;
+            System.Runtime.Loader.AssemblyLoadContext loadContext = null;
             try
             {
                 var projectDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -21,7 +23,7 @@ namespace tormemex.WebSocket
                 }
 
                 var uniqueName = "DynamicCommand_" + System.Guid.NewGuid().ToString("N");
-                var dllPath = System.IO.Path.Combine(tempDir, uniqueName + ".dll");
+                dllPath = System.IO.Path.Combine(tempDir, uniqueName + ".dll");
 
                 var compilation = DynamicScriptCompiler.CreateCompilation(uniqueName, code, projectDir);
                 var result = compilation.Emit(dllPath);
@@ -35,7 +37,8 @@ namespace tormemex.WebSocket
                     return;
                 }
 
-                var assembly = System.Reflection.Assembly.LoadFile(dllPath);
+                loadContext = new System.Runtime.Loader.AssemblyLoadContext(uniqueName, true);
+                var assembly = loadContext.LoadFromStream(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(dllPath)));
                 var commandType = assembly.GetTypes().FirstOrDefault(t => typeof(IExternalCommand).IsAssignableFrom(t) && !t.IsAbstract);
 
                 if (commandType == null)
@@ -78,6 +81,14 @@ namespace tormemex.WebSocket
             catch (System.Exception ex)
             {
                 WebSocketMessenger.SendErrorToErrorChannel(string.Concat("Runtime error: ", ex.ToString()));
+            }
+            finally
+            {
+                loadContext?.Unload();
+                if (dllPath != null)
+                {
+                    System.IO.File.Delete(dllPath);
+                }
             }
         }
     }

@@ -17,7 +17,7 @@ namespace tormemex.WebSocket
             try
             {
                 var doc = (app ?? _uiApp)?.ActiveUIDocument?.Document;
-                WebSocketMessenger.SendDataToCode(LinkedModelScanner.BuildLcJson(doc));
+                WebSocketMessenger.SendDataToCode(LinkedModelScanner.BuildLinkedModelsJson(doc));
             }
             catch (Exception ex)
             {

@@ -20,7 +20,7 @@ namespace tormemex.WebSocket
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         };
 
-        public static string BuildLcJson(Document doc)
+        public static string BuildLinkedModelsJson(Document doc)
         {
             var primary = BuildPrimaryModel(doc);
             var linked = BuildLinkedModels(doc);

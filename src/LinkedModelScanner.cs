@@ -8,7 +8,7 @@ using Autodesk.Revit.DB;
 namespace tormemex.WebSocket
 {
     /// <summary>
-    /// Legge i modelli linkati Revit e produce il JSON attuale (Phase 0A):
+    /// Legge i modelli linkati Revit e produce il JSON attuale:
     /// primaryModel + linkedModels[] con id, nome, stato, path.
     /// Non modifica nulla nel modello.
     /// </summary>

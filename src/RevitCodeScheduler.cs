@@ -51,7 +51,7 @@ namespace tormemex.WebSocket
         }
 
         /// <summary>
-        /// Schedula lo scan modelli linkati (Phase 0A) con debounce anti-spam.
+        /// Schedula lo scan modelli linkati con debounce anti-spam.
         /// Ritorna true se il raise e' partito o e' stato saltato, false se in errore.
         /// </summary>
         public static bool TryScheduleLinkedModelScan(out string errorMessage)

@@ -29,9 +29,8 @@ namespace tormemex.WebSocket
             {
                 PrimaryModel = primary,
                 LinkedModels = linked,
-                Count = 0,
+                Count = linked.Count,
             };
-            payload.Count = payload.LinkedModels.Count;
 
             return JsonSerializer.Serialize(payload, JsonOptions);
         }

@@ -43,8 +43,7 @@ namespace tormemex.WebSocket
 
                 if (commandType == null)
                 {
-                    var noCommandError = "No IExternalCommand found in compiled assembly.";
-                    WebSocketMessenger.SendErrorToErrorChannel(noCommandError);
+                    WebSocketMessenger.SendErrorToErrorChannel("No IExternalCommand found in compiled assembly.");
                     return;
                 }
 
@@ -80,7 +79,7 @@ namespace tormemex.WebSocket
             }
             catch (System.Exception ex)
             {
-                WebSocketMessenger.SendErrorToErrorChannel(string.Concat("Runtime error: ", ex.ToString()));
+                WebSocketMessenger.SendErrorToErrorChannel("Runtime error: " + ex);
             }
             finally
             {

@@ -15,13 +15,13 @@ namespace tormemex.WebSocket
         {
             var cert = WebSocketTlsHelper.LoadServerCertificate();
 
-            var secureSocket = new WebSocketServer(IPAddress.Parse(Host), Port, true);
-            secureSocket.SslConfiguration.ServerCertificate = cert;
-            secureSocket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-            secureSocket.SslConfiguration.ClientCertificateRequired = false;
-            secureSocket.SslConfiguration.CheckCertificateRevocation = false;
+            var server = new WebSocketServer(IPAddress.Parse(Host), Port, true);
+            server.SslConfiguration.ServerCertificate = cert;
+            server.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+            server.SslConfiguration.ClientCertificateRequired = false;
+            server.SslConfiguration.CheckCertificateRevocation = false;
 
-            return secureSocket;
+            return server;
         }
 
         public static string CodeUrl

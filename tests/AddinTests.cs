@@ -180,6 +180,8 @@ namespace tormemex.WebSocket.Tests
             client.Options.RemoteCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             var query = key == null ? string.Empty : "?key=" + key;
             client.ConnectAsync(new Uri($"wss://{WebSocketServerFactory.Host}:{WebSocketServerFactory.Port}/{channel}{query}"), CancellationToken.None).Wait();
+            // On .NET Core websocket-sharp drops a connection whose first message comes before its OnOpen ends.
+            Thread.Sleep(200);
             return client;
         }
 
